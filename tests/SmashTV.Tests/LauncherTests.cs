@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -13,6 +14,7 @@ public sealed class LauncherTests : IDisposable
     string UserRoot => Path.Combine(temp, "root");
     string Data => Path.Combine(temp, "data");
     string UserState => Path.Combine(UserRoot, "SmashTV", "native-player");
+    string DataState => Path.Combine(Data, "native-player");
 
     public void Dispose() => Directory.Delete(temp, true);
 
@@ -82,17 +84,16 @@ public sealed class LauncherTests : IDisposable
 
     static string KeptRom(string state) => Path.Combine(state, Generation(state), "selected-l8.zip");
 
-    // Records another kit in player.json, as a player built by an older kit has.
-    static void OlderKit(string state)
+    // Changes one hash in player.json; "kit" set to another value is a player built by an older kit.
+    static void Record(string state, string key, string value)
     {
         string file = Path.Combine(state, "player.json");
-        File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "\"kit\": \"[0-9a-f]+\"", "\"kit\": \"0123abcd\""));
+        File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "\"" + key + "\": \"[0-9a-f]+\"", "\"" + key + "\": \"" + value + "\""));
     }
 
     [Fact]
     public void ConsolePrepareThenPlayPassesArgumentsAndKeptRom()
     {
-        string state = Path.Combine(Data, "native-player");
         Result prepared = Run(new[] { "--prepare", "--data", Data, "--rom", Rom("rom.zip", "a.bin", "b.bin") });
         Assert.Equal(0, prepared.Code);
         Assert.Contains("progress 1.0", prepared.Output);
@@ -100,7 +101,7 @@ public sealed class LauncherTests : IDisposable
 
         Result played = Run(new[] { "--play", "--data=" + Data, "--fullscreen", "two words", "--rom", "x.zip", "--game=y.zip" });
         Assert.Equal(0, played.Code);
-        AssertPlayed(played, KeptRom(state), 2, Data, "--data=" + Data, "--fullscreen", "two words");
+        AssertPlayed(played, KeptRom(DataState), 2, Data, "--data=" + Data, "--fullscreen", "two words");
     }
 
     [Fact]
@@ -115,7 +116,7 @@ public sealed class LauncherTests : IDisposable
         string notZip = Path.Combine(temp, "not.zip");
         File.WriteAllText(notZip, "not a zip");
         Assert.Equal(65, Run(new[] { "--prepare", "--data", Data, "--game", notZip }).Code);
-        Assert.False(File.Exists(Path.Combine(Data, "native-player", "player.json")));
+        Assert.False(File.Exists(Path.Combine(DataState, "player.json")));
         Assert.Equal(66, Run(new[] { "--play", "--data", Data }).Code);
 
         // An exception: 65 in prepare mode, else 67.
@@ -123,7 +124,7 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(67, Run(new[] { "--play", "--data", notZip }).Code);
 
         Assert.Equal(0, Run(new[] { "--prepare", "--data", Data, "--rom", Rom("rom.zip", "a.bin") }).Code);
-        File.WriteAllText(KeptRom(Path.Combine(Data, "native-player")), "changed after the build");
+        File.WriteAllText(KeptRom(DataState), "changed after the build");
         Result changed = Run(new[] { "--play", "--data", Data });
         Assert.Equal(66, changed.Code);
         Assert.Contains("missing or incomplete", changed.Error);
@@ -132,24 +133,33 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void ConsoleKitChangeRebuildsFromTheKeptRom()
     {
-        string state = Path.Combine(Data, "native-player");
         string folder = Path.Combine(temp, "rom-folder");
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "a.bin"), "a");
         Assert.Equal(0, Run(new[] { "--prepare", "--data", Data, "--rom", folder }).Code);
-        string first = Generation(state);
+        string first = Generation(DataState);
 
-        OlderKit(state);
+        Record(DataState, "kit", "0123abcd");
         Result played = Run(new[] { "--play", "--data", Data });
         Assert.Equal(0, played.Code);
-        string second = Generation(state);
+        string second = Generation(DataState);
         Assert.NotEqual(first, second);
-        AssertPlayed(played, KeptRom(state), 1, Data, "--data=" + Data);
+        AssertPlayed(played, KeptRom(DataState), 1, Data, "--data=" + Data);
 
         Result prepared = Run(new[] { "--prepare", "--data", Data });
         Assert.Equal(0, prepared.Code);
         Assert.Contains("progress 1.0", prepared.Output);
-        Assert.NotEqual(second, Generation(state));
+        Assert.NotEqual(second, Generation(DataState));
+
+        // A failed rebuild starts the previous build with a message, and the player's exit code comes back.
+        string kept = KeptRom(DataState);
+        File.WriteAllText(kept, "not a zip");
+        Record(DataState, "rom", Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(kept))));
+        Record(DataState, "kit", "0123abcd");
+        Result previous = Run(new[] { "--play", "--data", Data });
+        Assert.Equal(1, previous.Code);
+        Assert.Contains("starting the previous build", previous.Error);
+        Assert.Contains("can't read the ROM " + kept, previous.Error);
     }
 
     [Fact]
@@ -174,7 +184,7 @@ public sealed class LauncherTests : IDisposable
     {
         Assert.Equal(0, Run(new[] { Rom("rom.zip", "a.bin") }, console: false).Code);
         string generation = Generation(UserState);
-        OlderKit(UserState);
+        Record(UserState, "kit", "0123abcd");
 
         Result updated = Run(new string[0], console: false);
         Assert.Equal(0, updated.Code);
