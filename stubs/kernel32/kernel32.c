@@ -34,22 +34,26 @@ static wchar16 *unix_path16(wchar16 *path)
     return path;
 }
 
-static size_t length16(const wchar16 *text)
+/* A copy of a UTF-16 string and its length; free() it. */
+static wchar16 *copy16(const wchar16 *text, size_t *length)
 {
     size_t n = 0;
+    wchar16 *copy;
     while (text[n])
         n++;
-    return n;
+    copy = malloc((n + 1) * sizeof(wchar16));
+    memcpy(copy, text, (n + 1) * sizeof(wchar16));
+    *length = n;
+    return copy;
 }
 
 /* A UTF-8 copy of the Unix form of a UTF-16 path; free() it. */
 static char *unix_path(const wchar16 *windows)
 {
-    size_t n = length16(windows);
-    wchar16 *copy = malloc((n + 1) * sizeof(wchar16));
+    size_t n;
+    wchar16 *copy = copy16(windows, &n);
     char *out = malloc(n * 3 + 1), *o = out;
     const wchar16 *p;
-    memcpy(copy, windows, (n + 1) * sizeof(wchar16));
     for (p = unix_path16(copy); *p; p++) {
         uint32_t c = *p;
         if (c >= 0xD800 && c < 0xDC00 && p[1] >= 0xDC00 && p[1] < 0xE000)
@@ -171,9 +175,10 @@ void *CreateFileW(const wchar16 *path, uint32_t access, uint32_t share, void *se
                   uint32_t disposition, uint32_t flags, void *template_file)
 {
     static void *open_method;
-    size_t n = length16(path);
-    wchar16 *copy = malloc((n + 1) * sizeof(wchar16));
-    wchar16 *name;
+    size_t n;
+    wchar16 *copy = copy16(path, &n), *name = unix_path16(copy);
+    /* Mono's FileStream leaves this handle open when disposed, so later reads of the same file (the
+     * manifest's hash) need FileShare ReadWrite | Delete. */
     int mode = 2, file_access = 2, file_share = 1 | 2 | 4, options = 0, error = 0;
     void *exc = NULL, *result, *handle;
     void *params[6];
@@ -181,8 +186,6 @@ void *CreateFileW(const wchar16 *path, uint32_t access, uint32_t share, void *se
     if (!open_method)
         open_method = mono_class_get_method_from_name(
             mono_class_from_name(mono_get_corlib(), "System.IO", "MonoIO"), "Open", 6);
-    memcpy(copy, path, (n + 1) * sizeof(wchar16));
-    name = unix_path16(copy);
     params[0] = name;   /* a pointer parameter is passed as itself */
     params[1] = &mode;
     params[2] = &file_access;
