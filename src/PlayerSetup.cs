@@ -432,8 +432,9 @@ static class PlayerSetup
 
     static string QuoteArguments(System.Collections.Generic.IEnumerable<string> arguments)
     {
-        // Only arguments containing a space, tab or quote are quoted. Others pass as they are.
-        return string.Join(" ", arguments.Select(arg => arg.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0
+        // Only empty arguments and those containing a space, tab or quote are quoted. Others pass as
+        // they are.
+        return string.Join(" ", arguments.Select(arg => arg.Length == 0 || arg.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0
             ? QuoteArgument(arg) : arg));
     }
 
