@@ -464,7 +464,7 @@ static class PlayerSetup
 
     static bool WinExists(string path)
     {
-        return !(GetFileAttributesW(LongPath(path)) == InvalidFileAttributes);
+        return GetFileAttributesW(LongPath(path)) != InvalidFileAttributes;
     }
 
     static string ParentPath(string path)
