@@ -749,7 +749,7 @@ static class PlayerSetup
         public ProgressWindow(string message)
         {
             text = message;
-            Text = "Smash T.V.";
+            Text = Title;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
