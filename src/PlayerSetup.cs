@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -299,7 +300,7 @@ static class PlayerSetup
 
     static string[] PassThrough(string[] args)
     {
-        var result = new System.Collections.Generic.List<string>();
+        var result = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             string argument = args[i];
@@ -430,7 +431,7 @@ static class PlayerSetup
         }
     }
 
-    static string QuoteArguments(System.Collections.Generic.IEnumerable<string> arguments)
+    static string QuoteArguments(IEnumerable<string> arguments)
     {
         // Only empty arguments and those containing a space, tab or quote are quoted. Others pass as
         // they are.
