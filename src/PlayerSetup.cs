@@ -217,9 +217,8 @@ static class PlayerSetup
         data = Path.GetFullPath(data);
         Directory.CreateDirectory(data);
         string state = Path.Combine(data, "native-player");
-        string rawInstallParent = Path.Combine(data, "cache", "kits");
         Directory.CreateDirectory(state);
-        string kit = ExtractKit(rawInstallParent, false);
+        string kit = ExtractKit(Path.Combine(data, "cache", "kits"), false);
 
         if (prepare)
         {
